@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Web.Services.Protocols;
@@ -29,16 +30,20 @@ namespace BriviLor
 		const string ERR_MSG_NO_TMP_FILE = "Internal error: No tmp file defined.";
 		const string ERR_MSG_NO_ENTITY_VALUE = "Internal error: The entity name was not supplied.";
 
+		// The Online discovery service, unless the host program's config file names another in
+		// its appSettings key "OnlineDiscoveryServiceUrl". Read once, when the class is first used.
+		static readonly string ONLINE_DISCOVERY_URL = ConfigurationManager.AppSettings["OnlineDiscoveryServiceUrl"] ??
+			"https://dev.crm.dynamics.com/MSCRMServices/2007/Passport/CrmDiscoveryService.asmx";
+
 
 		////
 		// Member variables
 		////
 		String m_strExceptionMsg;		// Last exception thrown or error message returned.
 		/// <summary>
-		/// Connection state shared by every call. It starts true, and the shown code only ever sets
-		/// it to false, when a discovery or logon call fails. IsConnected and Describe refuse work
-		/// while it is false. GetOrgName and SetConnectionInfo return it, so a false left by an
-		/// earlier failure is also what a later successful connection call reports.
+		/// Connection state shared by every call. It starts true, is set to false when a discovery
+		/// or logon call fails, and back to true by a successful SetConnectionInfo. IsConnected and
+		/// Describe refuse work while it is false.
 		/// </summary>
 		bool success = true;			// Success flag
 
@@ -140,7 +145,7 @@ namespace BriviLor
 				else // "Online"
 				{
 					discoveryService = new CrmDiscoverySdk.CrmDiscoveryService();
-					discoveryService.Url = "https://dev.crm.dynamics.com/MSCRMServices/2007/Passport/CrmDiscoveryService.asmx";
+					discoveryService.Url = ONLINE_DISCOVERY_URL;
 
 					// The policy must be fetched first because Logon needs it. The Passport ticket
 					// that Logon returns is then required by the organization request.
@@ -177,7 +182,7 @@ namespace BriviLor
 			{
 				success = false;
 				// Any failure here also clears the shared success flag, so record calls on this
-				// instance refuse to run afterward.
+				// instance refuse to run until SetConnectionInfo succeeds.
 				m_strExceptionMsg = "No connection to server established." + "\n" + e.Message;
 				return false;
 			}
@@ -189,7 +194,7 @@ namespace BriviLor
 				return false;
 			}
 
-			return success;
+			return true;
 		}	// GetOrgName()
 
 
@@ -297,7 +302,7 @@ namespace BriviLor
 				else // "Online"
 				{
 					discoveryService = new CrmDiscoverySdk.CrmDiscoveryService();
-					discoveryService.Url = "https://dev.crm.dynamics.com/MSCRMServices/2007/Passport/CrmDiscoveryService.asmx";
+					discoveryService.Url = ONLINE_DISCOVERY_URL;
 
 					CrmDiscoverySdk.RetrievePolicyRequest prequest = new CrmDiscoverySdk.RetrievePolicyRequest();
 					CrmDiscoverySdk.RetrievePolicyResponse presponse =
@@ -353,6 +358,7 @@ namespace BriviLor
 				return false;
 			}
 
+			success = true;
 			return success;
 		}	//  SetConnectionInfo()
 
