@@ -138,12 +138,14 @@ namespace CrmServer
 				answer = "<" + call.LocalName + "Response xmlns=\"" + call.NamespaceURI + "\">" + answer +
 					"</" + call.LocalName + "Response>";
 			}
-			catch (Fault f)
+			catch (Exception e)
 			{
+				// A Fault carries its code; anything else, such as a query that can't be read, is
+				// an unexpected error.
 				context.Response.StatusCode = 500;
-				answer = "<soap:Fault><faultcode>soap:Server</faultcode><faultstring>" + Escape(f.Message) +
-					"</faultstring><detail><error><code>" + Escape(f.Code) + "</code><description>" +
-					Escape(f.Message) + "</description></error></detail></soap:Fault>";
+				answer = "<soap:Fault><faultcode>soap:Server</faultcode><faultstring>" + Escape(e.Message) +
+					"</faultstring><detail><error><code>" + (e is Fault ? Escape(((Fault)e).Code) : "0x80040216") +
+					"</code><description>" + Escape(e.Message) + "</description></error></detail></soap:Fault>";
 			}
 			byte[] body = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
 				"<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsi=\"" + XSI +
