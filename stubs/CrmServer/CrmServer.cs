@@ -128,8 +128,11 @@ namespace CrmServer
 					answer = Discover(call, true);
 				else if (path == "/mscrmservices/2007/crmservice.asmx")
 					answer = Crm(Organization(token), call);
-				else if (path == "/mscrmservices/2007/metadataservice.asmx" && Organization(token) != null)
+				else if (path == "/mscrmservices/2007/metadataservice.asmx")
+				{
+					Organization(token);
 					answer = Metadata(call);
+				}
 				else
 				{
 					context.Response.StatusCode = 404;
@@ -184,7 +187,7 @@ namespace CrmServer
 			{
 				StringBuilder details = new StringBuilder("<OrganizationDetails>");
 				foreach (String org in orgs)
-					details.Append(OrganizationDetail(org, "OrganizationDetail"));
+					details.Append(OrganizationDetail(org));
 				return Response(type, details.Append("</OrganizationDetails>").ToString());
 			}
 			if (passport && type == "RetrieveCrmTicketRequest")
@@ -194,17 +197,17 @@ namespace CrmServer
 					throw new Fault("0x8004A101", "The organization " + org + " does not exist.");
 				String ticket = Guid.NewGuid().ToString();
 				tickets[ticket] = org;
-				return Response(type, OrganizationDetail(org, "OrganizationDetail") +
+				return Response(type, OrganizationDetail(org) +
 					"<CrmTicket>" + ticket + "</CrmTicket>");
 			}
 			throw new Fault("0x80040203", "Unknown request " + type + ".");
 		}
 
-		String OrganizationDetail(String org, String element)
+		String OrganizationDetail(String org)
 		{
-			return "<" + element + "><OrganizationName>" + Escape(org) + "</OrganizationName><CrmServiceUrl>" +
+			return "<OrganizationDetail><OrganizationName>" + Escape(org) + "</OrganizationName><CrmServiceUrl>" +
 				root + "mscrmservices/2007/crmservice.asmx</CrmServiceUrl><CrmMetadataServiceUrl>" +
-				root + "mscrmservices/2007/metadataservice.asmx</CrmMetadataServiceUrl></" + element + ">";
+				root + "mscrmservices/2007/metadataservice.asmx</CrmMetadataServiceUrl></OrganizationDetail>";
 		}
 
 		////
@@ -332,11 +335,13 @@ namespace CrmServer
 			names.Add(PrimaryKey(entity));
 			foreach (XmlElement attribute in query.SelectNodes("attribute"))
 				names.Add(attribute.GetAttribute("name"));
+			bool all = query.SelectSingleNode("all-attributes") != null;
+			XmlNodeList conditions = query.SelectNodes("filter/condition");
 			StringBuilder result = new StringBuilder("<resultset morerecords=\"0\">");
 			foreach (Dictionary<String, String[]> record in Records(org, entity).Values)
 			{
 				bool match = true;
-				foreach (XmlElement condition in query.SelectNodes("filter/condition"))
+				foreach (XmlElement condition in conditions)
 				{
 					String[] field;
 					record.TryGetValue(condition.GetAttribute("attribute"), out field);
@@ -348,7 +353,7 @@ namespace CrmServer
 				result.Append("<result>");
 				foreach (KeyValuePair<String, String[]> field in record)
 				{
-					if (field.Value[0] != "" && (names.Contains(field.Key) || query.SelectSingleNode("all-attributes") != null))
+					if (field.Value[0] != "" && (all || names.Contains(field.Key)))
 					{
 						result.Append("<" + field.Key + (field.Value[1] != "" ? " type=\"" + Escape(field.Value[1]) + "\"" : "") +
 							">" + Escape(field.Value[0]) + "</" + field.Key + ">");
