@@ -184,6 +184,7 @@ namespace LanneTix.CrmSdk
 	[XmlInclude(typeof(StatusProperty))]
 	[XmlInclude(typeof(StringProperty))]
 	[XmlInclude(typeof(UniqueIdentifierProperty))]
+	[XmlInclude(typeof(DynamicEntityArrayProperty))]
 	public abstract class Property
 	{
 		[XmlAttribute]
@@ -206,6 +207,7 @@ namespace LanneTix.CrmSdk
 	public class StatusProperty : Property { public Status Value; }
 	public class StringProperty : Property { public String Value; }
 	public class UniqueIdentifierProperty : Property { public UniqueIdentifier Value; }
+	public class DynamicEntityArrayProperty : Property { public DynamicEntity[] Value; }
 
 	////
 	// Values: the text is the value; IsNull="true" marks a null one, and a reference names its

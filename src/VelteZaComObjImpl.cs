@@ -155,8 +155,14 @@ namespace BriviLor
 
 					// 0. Logon
 					LogonManager logonManager = new LogonManager();
-					passportTicket = logonManager.Logon(username, password, "crm.dynamics.com", presponse.Policy, "");
-					logonManager.Dispose();
+					try
+					{
+						passportTicket = logonManager.Logon(username, password, "crm.dynamics.com", presponse.Policy, "");
+					}
+					finally
+					{
+						logonManager.Dispose();
+					}
 
 					// 2. Retrieve available organizations
 					CrmDiscoverySdk.RetrieveOrganizationsRequest orequest =
@@ -252,6 +258,8 @@ namespace BriviLor
 					else
 					{	// AuthType == NTLM and UseDefaultCredentials = true
 						discoveryService.UseDefaultCredentials = true;
+						service.UseDefaultCredentials = true;
+						metaservice.UseDefaultCredentials = true;
 					}
 					discoveryService.Url = server + discoveryServicePath;
 
@@ -310,8 +318,14 @@ namespace BriviLor
 
 					// 0. Logon
 					LogonManager logonManager = new LogonManager();
-					passportTicket = logonManager.Logon(username, password, "crm.dynamics.com", presponse.Policy, "");
-					logonManager.Dispose();
+					try
+					{
+						passportTicket = logonManager.Logon(username, password, "crm.dynamics.com", presponse.Policy, "");
+					}
+					finally
+					{
+						logonManager.Dispose();
+					}
 
 					// 2. Retrieve the CRM ticket for the organization
 					CrmDiscoverySdk.RetrieveCrmTicketRequest orequest = new CrmDiscoverySdk.RetrieveCrmTicketRequest();
@@ -1021,6 +1035,13 @@ namespace BriviLor
 				m_strExceptionMsg = ex.Message + "." + ex.Detail.InnerText;
 				return false;
 			}
+			catch (System.FormatException ex)
+			{
+				errcode = "N/A";
+				errmsg = ex.Message;
+				m_strExceptionMsg = ex.Message;
+				return false;
+			}
 			return true;
 		}	// Delete()
 		
@@ -1248,7 +1269,7 @@ namespace BriviLor
 						break;
 					case "PartyList":
 						property =
-							CreatePicklistProperty(name, nil, val);
+							CreatePartyListProperty(name, nil, val);
 						break;
 					case "Picklist":
 						property =
@@ -1747,6 +1768,40 @@ namespace BriviLor
 			result.Value = prop;
 			return result;
 		} // CreatePicklistProperty
+
+
+		////
+		//
+	    // DETAIL: Gets the party list properties.
+		//
+		// In parameters: 
+		//     string name: entity type
+		//     string nil
+		//     string val: one party, in the lookup form "type.guid" or a bare system user Guid
+		//
+		// Return value: CrmSdk.DynamicEntityArrayProperty holding one activityparty, or none when nil
+		//
+		////
+		static CrmSdk.DynamicEntityArrayProperty CreatePartyListProperty(String name,
+			String nil,
+			String val)
+		{
+			CrmSdk.DynamicEntityArrayProperty result = new
+				CrmSdk.DynamicEntityArrayProperty();
+			result.Name = name;
+			if (nil != null && nil.Equals("true"))
+			{
+				result.Value = new CrmSdk.DynamicEntity[0];
+			}
+			else
+			{
+				CrmSdk.DynamicEntity party = new CrmSdk.DynamicEntity();
+				party.Name = "activityparty";
+				party.Properties = new CrmSdk.Property[] { CreateLookupProperty("partyid", nil, val) };
+				result.Value = new CrmSdk.DynamicEntity[] { party };
+			}
+			return result;
+		} // CreatePartyListProperty
 
 
 		////

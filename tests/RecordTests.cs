@@ -44,6 +44,12 @@ public class RecordTests
 		Assert.True(crm.Update("account", StandIn.TempFile("<account><accountid type=\"PrimaryKey\">" + id +
 			"</accountid><name type=\"String\">Fabrikam</name></account>"), "update", ref ownerid, ref errcode, ref errmsg));
 		Assert.Contains("<name>Fabrikam</name>", Fetch("account", "accountid", id));
+
+		id = Insert("email", "<subject type=\"String\">Offer</subject>");
+		Assert.True(crm.Update("email", StandIn.TempFile("<email><activityid type=\"PrimaryKey\">" + id + "</activityid>" +
+			"<to type=\"PartyList\">contact.{8F1C2B6E-3D4A-4E5F-9A0B-1C2D3E4F5A6B}</to></email>"), "update",
+			ref ownerid, ref errcode, ref errmsg), crm.GetErrorMessage());
+		Assert.Contains("<to type=\"contact\">8f1c2b6e-3d4a-4e5f-9a0b-1c2d3e4f5a6b</to>", Fetch("email", "activityid", id));
 	}
 
 	[Fact]

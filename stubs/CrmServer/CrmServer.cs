@@ -263,7 +263,8 @@ namespace CrmServer
 
 		////
 		// Reads a DynamicEntity's properties, or the fields of a typed entity such as email, into
-		// field -> { value, type }. key is the name of its key field: the KeyProperty, or activityid.
+		// field -> { value, type }; a party list keeps its first party. key is the name of its key
+		// field: the KeyProperty, or activityid.
 		////
 		Dictionary<String, String[]> ReadEntity(XmlElement element, out String entity, out String key)
 		{
@@ -276,7 +277,10 @@ namespace CrmServer
 				{
 					if (XsiType(property) == "KeyProperty")
 						key = property.GetAttribute("Name");
-					fields[property.GetAttribute("Name")] = Value(Child(property, "Value"));
+					XmlElement value = Child(property, "Value");
+					XmlElement party = value != null ? Child(value, "DynamicEntity") : null;
+					fields[property.GetAttribute("Name")] =
+						Value(party != null ? Child(Child(Child(party, "Properties"), "Property"), "Value") : value);
 				}
 			}
 			else
