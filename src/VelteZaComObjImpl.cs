@@ -1417,12 +1417,11 @@ namespace BriviLor
 			else
 			{
 
-				String partyParts = val;
 				// A bare Guid is taken as a system user, while "type.guid" names the entity type
 				// first. For example, "account.{guid}" gives type "account" and the Guid from the
 				// second part. Only the first two dot-separated parts are read, and text that new
 				// Guid cannot parse throws FormatException.
-				String[] splitParty = partyParts.Split('.');
+				String[] splitParty = val.Split('.');
 				try
 				{
 					if (splitParty.Length == 1)
@@ -1583,8 +1582,7 @@ namespace BriviLor
 			}
 			else
 			{
-				string partyParts = val;
-				string[] splitParty = partyParts.Split('.');
+				string[] splitParty = val.Split('.');
 				try
 				{
 					if (splitParty.Length == 1)
